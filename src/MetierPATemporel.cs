@@ -12,6 +12,7 @@ using PolitiquePrixCession = norteRo.Metier.Mouvement.MetierMvt.PolitiquePrixCes
 using TypeUniversalMvt = norteRo.Metier.Mouvement.MetierMvt.TypeUniversalMvt;
 using System.Text;
 using RepGestionBase.Replication;
+using Constantes = RepCommon.Constantes;
 
 namespace norteRo.Utilitaire
 {
