@@ -92,6 +92,15 @@ namespace norteRo.Tests
         }
 
         [Fact]
+        public void RunWithoutModifiedArticleChangesNothing()
+        {
+            Exec(Articles);
+
+            Assert.Equal(0, new MetierPATemporel().ReCalCul(Ctx, new ParametrePATemporel()));
+            Assert.Equal(10m, Valeur("SELECT pamp FROM article WHERE no_article = 1"));
+        }
+
+        [Fact]
         public void NothingChangesOutsideHeadOffice()
         {
             Exec(Articles + Mouvement(1, 30, 10, 10) + Vente(10, 5));
