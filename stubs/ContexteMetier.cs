@@ -65,7 +65,7 @@ namespace RepGestionBase
             bool premiere = true;
             Lire(sql, valeurs, data =>
             {
-                if (premiere && data.Reader.FieldCount > 0 && !data.Reader.IsDBNull(0))
+                if (premiere && !data.Reader.IsDBNull(0))
                     resultat = data.Reader.GetValue(0);
                 premiere = false;
             });
