@@ -683,9 +683,9 @@ namespace norteRo.Utilitaire
             foreach (Infos inf in detenplus)
             {
                 decimal newpas = 0;
-                // A replayed line is recorded with the current entry's transfer fields and date,
-                // but with its own quantity, price and original date.
-                if (_DefMiseJour(ContexteMetier, detmodif, inf.Qte, inf.OldPA, inf.No, inf.Type, ref qtetotal, ref valeurtotal, ref dernierpa, ref newpas, no_mvtdetc, isfacturation, coef_pa, ps, politiqueprixcession, pcf, dateValeur, inf.DateValeur, sousType) == null)
+                // A replayed line is recorded with the current entry's pcf and date, but with its
+                // own quantity, price, transfer fields and original date.
+                if (_DefMiseJour(ContexteMetier, detmodif, inf.Qte, inf.OldPA, inf.No, inf.Type, ref qtetotal, ref valeurtotal, ref dernierpa, ref newpas, inf.No_MvtDetC, inf.IsFacturation, inf.CoefPa, inf.Ps, inf.PolitiquePrixCession, pcf, dateValeur, inf.DateValeur, inf.SousType) == null)
                     break;
                 suppr.Add(inf);
             }

@@ -67,27 +67,54 @@ namespace norteRo.Tests
             Assert.Equal(10m, Valeur("SELECT pamp FROM detvte"));
         }
 
+        /// <summary>
+        /// Transfer 1 (coefficient 1.2), jours1 days ago, and transfer 2 (invoiced), jours2 days ago, each of 2
+        /// articles from store 101 to store 102.
+        /// </summary>
+        private static string Transferts(int jours1, int jours2) =>
+            "INSERT INTO collection VALUES (1, 'ete'); INSERT INTO mvtent VALUES (1, 0, now(), 0), (2, 0, now(), 0); " +
+            $"INSERT INTO mvtmagasin VALUES (1, 1, 1, 2, 1, 11, 64, 0, CURRENT_DATE - {jours1}, 0, 1.2, false), (2, 1, 2, 1, 1, 11, 128, 0, CURRENT_DATE - {jours1}, 0, 1.2, false), " +
+            $"(3, 2, 1, 2, 1, 12, 64, 0, CURRENT_DATE - {jours2}, 0, 1, false), (4, 2, 2, 1, 1, 12, 128, 0, CURRENT_DATE - {jours2}, 0, 1, false); " +
+            "INSERT INTO mvtlig VALUES (1, 1, 1), (2, 2, 1), (3, 3, 1), (4, 4, 1); " +
+            $"INSERT INTO mvtdet VALUES (1, 1, 1, 0, 0, 0, 2, -1, 0, 64, 0, 2, CURRENT_DATE - {jours1}, now()), (2, 2, 2, 0, 0, 0, 2, 1, 0, 128, 0, 2, CURRENT_DATE - {jours1}, now()), " +
+            $"(3, 3, 1, 9, 9, 9, 2, -1, 0, 64, 0, 2, CURRENT_DATE - {jours2}, now()), (4, 4, 2, 9, 9, 9, 2, 1, 0, 128, 0, 2, CURRENT_DATE - {jours2}, now()); " +
+            "INSERT INTO facture VALUES (1, false, now(), 0); INSERT INTO mvtmagasinfacture VALUES (1, 3, 1);";
+
+        /// <summary>
+        /// Runs the task through the example host with reclaculTransfertFull; returns its exit code.
+        /// </summary>
+        private static int HoteTransfertFull()
+        {
+            string xml = Path.GetTempFileName();
+            File.WriteAllText(xml, "<ParametrePATemporel><reclaculTransfertFull>true</reclaculTransfertFull></ParametrePATemporel>");
+            return Hote("TacheCronPATemporel", xml).code;
+        }
+
         [Fact]
         public void FullTransferRecalculationRewritesPairedLineButNotInvoicedTransfer()
         {
-            // Transfer 1 (coefficient 1.2) and transfer 2 (invoiced), each from store 101 to store 102.
-            Exec(Articles + Mouvement(1, 30, 10, 10) + Mouvement(2, 25, 20, 10) +
-                "INSERT INTO collection VALUES (1, 'ete'); INSERT INTO mvtent VALUES (1, 0, now(), 0), (2, 0, now(), 0); " +
-                "INSERT INTO mvtmagasin VALUES (1, 1, 1, 2, 1, 11, 64, 0, CURRENT_DATE - 20, 0, 1.2, false), (2, 1, 2, 1, 1, 11, 128, 0, CURRENT_DATE - 20, 0, 1.2, false), " +
-                "(3, 2, 1, 2, 1, 12, 64, 0, CURRENT_DATE - 10, 0, 1, false), (4, 2, 2, 1, 1, 12, 128, 0, CURRENT_DATE - 10, 0, 1, false); " +
-                "INSERT INTO mvtlig VALUES (1, 1, 1), (2, 2, 1), (3, 3, 1), (4, 4, 1); " +
-                "INSERT INTO mvtdet VALUES (1, 1, 1, 0, 0, 0, 2, -1, 0, 64, 0, 2, CURRENT_DATE - 20, now()), (2, 2, 2, 0, 0, 0, 2, 1, 0, 128, 0, 2, CURRENT_DATE - 20, now()), " +
-                "(3, 3, 1, 9, 9, 9, 2, -1, 0, 64, 0, 2, CURRENT_DATE - 10, now()), (4, 4, 2, 9, 9, 9, 2, 1, 0, 128, 0, 2, CURRENT_DATE - 10, now()); " +
-                "INSERT INTO facture VALUES (1, false, now(), 0); INSERT INTO mvtmagasinfacture VALUES (1, 3, 1);");
-            string xml = Path.GetTempFileName();
-            File.WriteAllText(xml, "<ParametrePATemporel><reclaculTransfertFull>true</reclaculTransfertFull></ParametrePATemporel>");
+            Exec(Articles + Mouvement(1, 30, 10, 10) + Mouvement(2, 25, 20, 10) + Transferts(20, 10));
 
-            Assert.Equal(0, Hote("TacheCronPATemporel", xml).code);
+            Assert.Equal(0, HoteTransfertFull());
 
             Assert.Equal("15 15 18.0", Ctx.SQLReader("SELECT paht || ' ' || pcf || ' ' || pvht FROM mvtdet WHERE no_mvtdet = 1"));
             Assert.Equal("18.0 15", Ctx.SQLReader("SELECT paht || ' ' || pcf FROM mvtdet WHERE no_mvtdet = 2"));
             Assert.Equal(6 * 9m, Valeur("SELECT sum(paht + pcf + pvht) FROM mvtdet WHERE no_mvtdet IN (3, 4)"));
             Assert.Equal(13.5m, Valeur("SELECT pamp FROM article WHERE no_article = 2"));
+            Assert.Contains("Il n'est pas possible de changer les bons déjà facturés : 12 ETE", Log("PA-Temp"));
+        }
+
+        [Fact]
+        public void TransfersDeferredForLackOfStockKeepTheirPairedLineAndInvoice()
+        {
+            // Both transfers leave store 101 before its first entry, which then releases them.
+            Exec(Articles + Transferts(40, 35) + Mouvement(1, 30, 10, 10));
+
+            Assert.Equal(0, HoteTransfertFull());
+
+            Assert.Equal("10 10 12.0", Ctx.SQLReader("SELECT paht || ' ' || pcf || ' ' || pvht FROM mvtdet WHERE no_mvtdet = 1"));
+            Assert.Equal("12.0 10", Ctx.SQLReader("SELECT paht || ' ' || pcf FROM mvtdet WHERE no_mvtdet = 2"));
+            Assert.Equal(6 * 9m, Valeur("SELECT sum(paht + pcf + pvht) FROM mvtdet WHERE no_mvtdet IN (3, 4)"));
             Assert.Contains("Il n'est pas possible de changer les bons déjà facturés : 12 ETE", Log("PA-Temp"));
         }
 
