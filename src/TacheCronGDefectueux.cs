@@ -64,12 +64,12 @@ namespace norteRo.Utilitaire
 
                 OutArgs.Message = s.ToString();
             }
-            catch(System.Exception ex)
+            catch(System.Exception)
             {
                 OutArgs.IsError = true;
                 // The error is rethrown after being flagged, so the scheduler still sees the
                 // failure.
-                throw ex;
+                throw;
             }
         }
         #endregion

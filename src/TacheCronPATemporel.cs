@@ -95,13 +95,13 @@ namespace norteRo.Utilitaire
                 }
                 
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 OutArgs.IsError = true;
                 // The message is replaced with the error text and log link before the rethrow, so
                 // the scheduler reports where to look.
                 OutArgs.Message = LoadPack.StringFormat("Traitement des calculs du PA avec des erreurs ! : " + SUlogInfo.GetUlogInfo(ctx.Logs).GetLien());
-                throw ex;
+                throw;
             }
 
         }
