@@ -225,7 +225,7 @@ namespace norteRo.Utilitaire
                                         dernierpa = paht;
                                     // New stock may now cover outgoing lines that were deferred
                                     // earlier. They are replayed here in their original order.
-                                    _TraiementDetEnplus(ContexteMetier, detenplus, detmodif, ref qtetotal, ref valeurtotal, ref dernierpa, 0, false, 1, SaisiePrix.Auto, PolitiquePrixCession.Aucune, pcf, datevaleur, TypeUniversalMvt.Aucun);
+                                    _TraiementDetEnplus(ContexteMetier, detenplus, detmodif, ref qtetotal, ref valeurtotal, ref dernierpa, pcf, datevaleur);
                                     }
                                 }
                                 break;
@@ -251,7 +251,7 @@ namespace norteRo.Utilitaire
                                     if (inf == null)
                                         detenplus.Add(new Infos(newpas, paht, no, type, qte, no_mvtdetc, isfac, coef_pa, ps, politiqueprixcession, pcf, datevaleur, datevaleur, soustype));
                                     else if (qte > 0)
-                                        _TraiementDetEnplus(ContexteMetier, detenplus, detmodif, ref qtetotal, ref valeurtotal, ref dernierpa, no_mvtdetc, isfac, coef_pa, ps, politiqueprixcession, pcf, datevaleur, soustype);
+                                        _TraiementDetEnplus(ContexteMetier, detenplus, detmodif, ref qtetotal, ref valeurtotal, ref dernierpa, pcf, datevaleur);
                                     break;
                                 }
                             case 2://reception
@@ -675,7 +675,7 @@ namespace norteRo.Utilitaire
         /// Replays the deferred outgoing lines in order against the new stock. It stops at the
         /// first one that still does not fit, so later lines are never priced before earlier ones.
         /// </summary>
-        private void _TraiementDetEnplus(ContexteMetier ContexteMetier, List<Infos> detenplus, List<Infos> detmodif, ref int qtetotal, ref decimal valeurtotal, ref decimal dernierpa, long no_mvtdetc, bool isfacturation, decimal coef_pa, SaisiePrix ps, PolitiquePrixCession politiqueprixcession, decimal pcf, DateTime dateValeur, TypeUniversalMvt sousType)
+        private void _TraiementDetEnplus(ContexteMetier ContexteMetier, List<Infos> detenplus, List<Infos> detmodif, ref int qtetotal, ref decimal valeurtotal, ref decimal dernierpa, decimal pcf, DateTime dateValeur)
         {
             if (detenplus.Count == 0)
                 return;
