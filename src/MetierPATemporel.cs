@@ -133,8 +133,8 @@ namespace norteRo.Utilitaire
                     "WHERE d.t_maj = 2 " +
                     "and e.annulation = false and (e.soustype & 65535) != 65535 and (d.t_typeent = {1} or d.t_soustype = {3}) and d.no_article IN({0})",
                     StringSQL.GenerationIN(listNoArticleModif), 64, 128,
-                    8396800,
-                    4202496);
+                    (int)TypeUniversalMvt.ReceptionRet,
+                    (int)TypeUniversalMvt.EmissionRet);
 
                 sql.Append(" UNION ALL ");
                 // Type 3 takes lines with t_typeent 128. They only add quantity and value; their
