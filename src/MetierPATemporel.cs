@@ -26,7 +26,7 @@ namespace norteRo.Utilitaire
             using (LogSwitch LOG = ContexteMetier.UseLog("PA-Temp", true, true))
             {
                 //recup date de fin d'exe en cours
-                int? moiref = null; ;
+                int? moiref = null;
                 // Finds the month of the fiscal year end across all companies not in quarantine.
                 // If they disagree, or none is found, December is used.
                 ContexteMetier.SQLReader("SELECT COALESCE(date_exercice, '2019-12-31'::date) FROM societe WHERE quarantaine = 0",
