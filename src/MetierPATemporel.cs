@@ -120,7 +120,7 @@ namespace norteRo.Utilitaire
                 // model, size and linked store. Its number is kept so that both sides of a
                 // transfer can be updated together. isfacture is true when a non-cancelled invoice
                 // is attached to the movement.
-                sql.AppendFormat("SELECT 4 as type, d.no_mvtdet as no, d.paht as paht, d.qt_mvt * d.t_sens as qte, e.datevaleur as datevaleur, e.keytlr as keytlr, e.no_magasin, d.no_article, 0 as pamp, (SELECT count(*) FROM mvtmagasinfacture as mf LEFT JOIN facture as f USING(no_facture) WHERE mf.no_mvtmagasin = e.no_mvtmagasin and t_annulation = false) != 0 as isfacture, d2.no_mvtdet as no_mvtdetc, e.coef_pa, d.manuel, me.politiqueprixcession, 0 as pcf,  d.t_soustype as isavoir\r\n" +
+                sql.AppendFormat("SELECT 4 as type, d.no_mvtdet as no, d.paht as paht, d.qt_mvt * d.t_sens as qte, e.datevaleur as datevaleur, e.keytlr as keytlr, e.no_magasin, d.no_article, 0 as pamp, (SELECT count(*) FROM mvtmagasinfacture as mf LEFT JOIN facture as f USING(no_facture) WHERE mf.no_mvtmagasin = e.no_mvtmagasin and t_annulation = false) != 0 as isfacture, d2.no_mvtdet as no_mvtdetc, e.coef_pa, d.manuel, me.politiqueprixcession, 0 as pcf,  d.t_soustype as soustype\r\n" +
                     "FROM mvtdet as d \r\n" +
                     "LEFT JOIN article as a USING(no_article)\r\n" +
                     "LEFT JOIN mvtlig AS l USING(no_mvtlig)\r\n" +
