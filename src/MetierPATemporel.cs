@@ -315,7 +315,7 @@ namespace norteRo.Utilitaire
             //Modif des pa dans les mvts
             List<long> nodmie = new List<long>();
             List<long> nodcc = new List<long>();
-            List<long> nodmiexx = new List<long>();
+            List<long> nomvtdet = new List<long>();
             if (no_article.HasValue && detmodif.Count > 0)
             {
                 Instructions ins = new Instructions();
@@ -380,11 +380,11 @@ namespace norteRo.Utilitaire
                                             }
                                             // The paired line is listed too, so that the log shows
                                             // both sides of the transfer.
-                                            nodmiexx.Add(inf.No_MvtDetC);
+                                            nomvtdet.Add(inf.No_MvtDetC);
                                         }
                                         else
                                             ins.Add(new InsUpdateMagic("mvtdet", new Field("paht", inf.NewPA), inf.No));
-                                        nodmiexx.Add(inf.No);
+                                        nomvtdet.Add(inf.No);
                                     }
                                     else
                                     {
@@ -395,7 +395,7 @@ namespace norteRo.Utilitaire
                                 else
                                 {
                                     ins.Add(new InsUpdateMagic("mvtdet", new Field("paht", inf.NewPA), inf.No));
-                                    nodmiexx.Add(inf.No);
+                                    nomvtdet.Add(inf.No);
                                 }
                                 break;
                             case 5:
@@ -453,7 +453,7 @@ namespace norteRo.Utilitaire
                            });
                         ContexteMetier.Logs.Info(chaine.Substring(0, chaine.Length - 2));
                     }
-                    if (nodmiexx.Count > 0)
+                    if (nomvtdet.Count > 0)
                     {
                         string chaine = "";
                         //affichage des pas correctement modifiés
@@ -472,7 +472,7 @@ namespace norteRo.Utilitaire
                             "LEFT JOIN mvtmagasin as e USING(no_mvtmagasin)\r\n" +
                             "LEFT JOIN collection as col on(col.no_collection = e.no_collection)\r\n" +
                             "WHERE d.no_mvtdet IN({0})\r\n" +
-                            "ORDER BY e.datevaleur, e.code_ent\r\n", StringSQL.GenerationIN(nodmiexx)), (data) =>
+                            "ORDER BY e.datevaleur, e.code_ent\r\n", StringSQL.GenerationIN(nomvtdet)), (data) =>
                            {
                                if (chaine == "")
                                {
