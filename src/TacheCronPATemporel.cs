@@ -98,8 +98,8 @@ namespace norteRo.Utilitaire
             catch (System.Exception)
             {
                 OutArgs.IsError = true;
-                // The message is replaced with the error text and log link before the rethrow, so
-                // the scheduler reports where to look.
+                // The message is replaced with an error notice and the log link before the rethrow,
+                // so the scheduler reports where to look.
                 OutArgs.Message = LoadPack.StringFormat("Traitement des calculs du PA avec des erreurs ! : " + SUlogInfo.GetUlogInfo(ctx.Logs).GetLien());
                 throw;
             }
